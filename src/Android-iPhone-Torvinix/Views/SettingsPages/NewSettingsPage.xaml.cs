@@ -3,12 +3,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Shapes;
 using Xamarin.Forms.Xaml;
-using MyCadence.Views.ProfilesPages;
-using MyCadence.ViewModels.Settings;
 using Xamarin.Essentials;
-using MyCadence.ViewModels;
-using MyCadence.Services;
-using MyCadence.Views.Controls;
 
 namespace MyCadence.Views.SettingsPages
 {

@@ -53,6 +53,7 @@ namespace MyCadence.Views.SettingsPages
         public NewSettingsPage()
         {
             InitializeComponent();
+            RadioButtonSystem.ControlTemplate = RadioButtonLight.ControlTemplate = RadioButtonDark.ControlTemplate = new ControlTemplate(LoadRadioButtonTemplate);
             SliderUpdateInterval.Value = Settings.SensorTimeout / 10d;
 
             switch (Settings.Theme)
