@@ -77,8 +77,8 @@ namespace Xamarin.Forms
         // Runs the UI thread's work until it has been idle for a moment.
         static void Settle()
         {
-            var end = DateTime.UtcNow.AddSeconds(2);
-            while (DateTime.UtcNow < end && queue.TryTake(out var action, 150))
+            var end = DateTime.UtcNow.AddSeconds(1);
+            while (DateTime.UtcNow < end && queue.TryTake(out var action, 50))
                 action();
         }
 
