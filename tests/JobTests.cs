@@ -92,7 +92,7 @@ namespace MyCadence.Tests
             SaveSensor();
             Store.ListProduct("pro", "$1.99");
             Store.LetPaymentGoThrough();
-            var screen = Run(CadenceSensor, "tap gear", "show", "tap ButtonPurchasePro", "show",
+            var screen = Run(CadenceSensor, "tap gear", "wait 0.5", "show", "tap ButtonPurchasePro", "show",
                 "set SwitchAverage on", "set SwitchRotations on", "set SwitchTime on", "back", "tap Start", "wait 1.2", "show", "tap Stop");
 
             Assert.Contains("ButtonPurchasePro: [PRO MODE - $1.99]", screen);
@@ -110,7 +110,7 @@ namespace MyCadence.Tests
         public void CustomThemeColoursTheCadencePageUntilTurnedOff()
         {
             Store.LetPaymentGoThrough();
-            var screen = Run("", "tap gear", "tap ButtonPurchasePro", "tap Custom Theme", "set SwitchCustomTheme on", "set ColorPickerTheme #00FF00",
+            var screen = Run("", "tap gear", "wait 0.5", "tap ButtonPurchasePro", "tap Custom Theme", "set SwitchCustomTheme on", "set ColorPickerTheme #00FF00",
                 "back", "back", "show", "tap gear", "tap Custom Theme", "set SwitchCustomTheme off", "back", "back", "show");
 
             Assert.Equal("#FF00FF00", Settings.TextColor);
