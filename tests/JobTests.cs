@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.RegularExpressions;
 using MyCadence.Helpers;
 using MyCadence.Views;
 using Xamarin.Forms;

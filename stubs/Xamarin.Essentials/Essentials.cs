@@ -84,7 +84,7 @@ namespace Xamarin.Essentials
         }
     }
 
-    public enum NetworkAccess { None, Internet }
+    public enum NetworkAccess { Internet }
 
     public static class Connectivity
     {

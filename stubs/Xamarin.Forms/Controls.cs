@@ -186,7 +186,7 @@ namespace Xamarin.Forms
                 var old = this.value;
                 this.value = Math.Max(Minimum, Math.Min(Maximum, value));
                 if (old != this.value)
-                    ValueChanged?.Invoke(this, new ValueChangedEventArgs(old, this.value));
+                    ValueChanged?.Invoke(this, new ValueChangedEventArgs(this.value));
             }
         }
 
@@ -296,7 +296,7 @@ namespace Xamarin.Forms
                 if (selectedItem == value)
                     return;
                 selectedItem = value;
-                ItemSelected?.Invoke(this, new SelectedItemChangedEventArgs(value, Items.IndexOf(value)));
+                ItemSelected?.Invoke(this, new SelectedItemChangedEventArgs(value));
             }
         }
 

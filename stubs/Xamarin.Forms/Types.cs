@@ -80,10 +80,8 @@ namespace Xamarin.Forms
         public static readonly LayoutOptions Start = new LayoutOptions(LayoutAlignment.Start, false);
         public static readonly LayoutOptions Center = new LayoutOptions(LayoutAlignment.Center, false);
         public static readonly LayoutOptions End = new LayoutOptions(LayoutAlignment.End, false);
-        public static readonly LayoutOptions Fill = new LayoutOptions(LayoutAlignment.Fill, false);
         public static readonly LayoutOptions StartAndExpand = new LayoutOptions(LayoutAlignment.Start, true);
         public static readonly LayoutOptions CenterAndExpand = new LayoutOptions(LayoutAlignment.Center, true);
-        public static readonly LayoutOptions EndAndExpand = new LayoutOptions(LayoutAlignment.End, true);
         public static readonly LayoutOptions FillAndExpand = new LayoutOptions(LayoutAlignment.Fill, true);
 
         public LayoutOptions(LayoutAlignment alignment, bool expands)
@@ -130,8 +128,8 @@ namespace Xamarin.Forms
     public enum LayoutAlignment { Start, Center, End, Fill }
     public enum OSAppTheme { Unspecified, Light, Dark }
     public enum StackOrientation { Vertical, Horizontal }
-    public enum TableIntent { Menu, Settings, Form, Data }
-    public enum TextAlignment { Start, Center, End }
+    public enum TableIntent { Menu, Settings }
+    public enum TextAlignment { Start, Center }
 
     public abstract class Brush
     {
@@ -151,7 +149,6 @@ namespace Xamarin.Forms
     [ContentProperty(nameof(GradientStops))]
     public class LinearGradientBrush : Brush
     {
-        public Point StartPoint { get; set; }
         public Point EndPoint { get; set; } = new Point(1, 1);
         public IList<GradientStop> GradientStops { get; } = new List<GradientStop>();
     }
@@ -282,26 +279,22 @@ namespace Xamarin.Forms
 
     public class ValueChangedEventArgs : EventArgs
     {
-        public ValueChangedEventArgs(double oldValue, double newValue)
+        public ValueChangedEventArgs(double newValue)
         {
-            OldValue = oldValue;
             NewValue = newValue;
         }
 
-        public double OldValue { get; }
         public double NewValue { get; }
     }
 
     public class SelectedItemChangedEventArgs : EventArgs
     {
-        public SelectedItemChangedEventArgs(object selectedItem, int selectedItemIndex)
+        public SelectedItemChangedEventArgs(object selectedItem)
         {
             SelectedItem = selectedItem;
-            SelectedItemIndex = selectedItemIndex;
         }
 
         public object SelectedItem { get; }
-        public int SelectedItemIndex { get; }
     }
 
     public class AppThemeChangedEventArgs : EventArgs
@@ -324,10 +317,7 @@ namespace Xamarin.Forms.Xaml
     {
         public XamlCompilationAttribute(XamlCompilationOptions xamlCompilationOptions)
         {
-            XamlCompilationOptions = xamlCompilationOptions;
         }
-
-        public XamlCompilationOptions XamlCompilationOptions { get; }
     }
 
     public class XamlParseException : Exception
