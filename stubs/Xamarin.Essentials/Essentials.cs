@@ -15,7 +15,7 @@ namespace Xamarin.Essentials
         static readonly object gate = new object();
 
         // Where the preferences are kept; tests point it elsewhere.
-        public static string FilePath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MyCadence", "preferences.txt");
+        public static string FilePath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "MyCadence", "preferences.txt");
 
         static Dictionary<string, string> Load() => File.Exists(FilePath)
             ? File.ReadAllLines(FilePath).Select(l => l.Split('=', 2)).ToDictionary(p => p[0], p => p[1])

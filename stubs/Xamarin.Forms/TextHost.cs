@@ -121,7 +121,7 @@ namespace Xamarin.Forms
                         target.Tap();
                         break;
                     case "set":
-                        Find(rest.Split(' ')[0]).Input(rest.Substring(rest.IndexOf(' ') + 1));
+                        Find(rest.Split(' ')[0]).Input(rest.Contains(' ') ? rest.Substring(rest.IndexOf(' ') + 1) : "");
                         break;
                     case "select":
                         ((ListView)Find(rest.Substring(0, last))).Select(int.Parse(rest.Substring(last + 1)));
