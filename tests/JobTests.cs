@@ -39,6 +39,12 @@ namespace MyCadence.Tests
             Assert.Equal(CadenceMeasurement.CadenceNotifyId.ToString(), Settings.CharacteristicId);
             Assert.Contains("LabelTitle: \"Crank\"", screen.Split("[page] CadencePage").Last());
             Assert.Contains("ButtonStartStop: [Start]", screen.Split("[page] CadencePage").Last());
+
+            // A characteristic that offers read as well as notify is found, saved and ridden with.
+            screen = Run(CadenceSensor.Replace("2a5b notify", "2a5b notify read"), "tap gear", "tap Setup Sensor", "tap Scan", "alert accept", "wait 0.5",
+                "select ListView 0", "alert accept", "wait 1.5", "show", "back", "back", "tap Start", "wait 1", "show", "tap Stop");
+            Assert.Contains("\"Verified, saved, & disconnected.\"", screen);
+            Assert.Contains("LabelCadence: \"90\"", screen.Split("[page] CadencePage").Last());
         }
 
         [Fact]
@@ -51,6 +57,9 @@ namespace MyCadence.Tests
             Assert.Contains("ButtonStartStop: [Stop]", screen);
             Assert.Contains("[bluetooth] disconnected from Crank", screen);
             Assert.Contains("ButtonStartStop: [Start]", screen.Split("[bluetooth] disconnected")[1]);
+
+            screen = Run(CadenceSensor.Replace("2a5b notify", "2a5b notify read"), "tap Start", "wait 1", "show", "tap Stop");
+            Assert.Contains("LabelCadence: \"90\"", screen);
         }
 
         [Fact]

@@ -49,7 +49,8 @@ namespace Plugin.BLE
                         peripheral.Services.Add(service = new Service { Id = ToGuid(words[1]) });
                         break;
                     case "characteristic":
-                        service.Characteristics.Add(characteristic = new Characteristic(this, peripheral, ToGuid(words[1]), words.Skip(2).Contains("notify")));
+                        service.Characteristics.Add(characteristic = new Characteristic(this, peripheral, ToGuid(words[1]),
+                            (words.Skip(2).Contains("notify") ? CharacteristicPropertyType.Notify : 0) | (words.Skip(2).Contains("read") ? CharacteristicPropertyType.Read : 0)));
                         break;
                     case "every":
                         characteristic.Every = int.Parse(words[1]);
@@ -181,12 +182,12 @@ namespace Plugin.BLE
         public int Every = 1000;
         public readonly List<byte[]> Values = new List<byte[]>();
 
-        public Characteristic(Radio radio, Peripheral peripheral, Guid id, bool notify)
+        public Characteristic(Radio radio, Peripheral peripheral, Guid id, CharacteristicPropertyType properties)
         {
             this.radio = radio;
             this.peripheral = peripheral;
             Id = id;
-            Properties = notify ? CharacteristicPropertyType.Notify : 0;
+            Properties = properties;
         }
 
         public Guid Id { get; }
@@ -227,7 +228,7 @@ namespace Plugin.BLE.Abstractions
 {
     public enum BluetoothState { Off, On }
     public enum ScanMode { Balanced }
-    public enum CharacteristicPropertyType { Notify = 16 }
+    public enum CharacteristicPropertyType { Read = 2, Notify = 16 }
 
     public struct ConnectParameters
     {

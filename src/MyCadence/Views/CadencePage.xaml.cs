@@ -241,7 +241,7 @@ namespace MyCadence.Views
             if(!string.IsNullOrWhiteSpace(Settings.CharacteristicId))
             {
                 var c = await cadenceService.GetCharacteristicAsync(new Guid(Settings.CharacteristicId));
-                if(c != null && c.Properties == CharacteristicPropertyType.Notify)
+                if(c != null && c.Properties.HasFlag(CharacteristicPropertyType.Notify))
                 {
                     Logger.AppendLine($"Found update characteritic {c.Id}");
 
@@ -257,7 +257,7 @@ namespace MyCadence.Views
             var characteristics = await cadenceService.GetCharacteristicsAsync();
 
             var uuid = "2a5b";
-            var cha = characteristics.FirstOrDefault(j => j.Uuid == uuid && j.Properties == CharacteristicPropertyType.Notify);
+            var cha = characteristics.FirstOrDefault(j => j.Uuid == uuid && j.Properties.HasFlag(CharacteristicPropertyType.Notify));
             if(cha != null)
             {
                 Logger.AppendLine($"Found characteristc manually via uuid: {cha.Id}");
@@ -270,7 +270,7 @@ namespace MyCadence.Views
 
             foreach (var c in characteristics)
             {
-                if(c.Properties == CharacteristicPropertyType.Notify)
+                if(c.Properties.HasFlag(CharacteristicPropertyType.Notify))
                 {
                     characteristic = c;
                     characteristic.ValueUpdated += Characteristic_ValueUpdated;

@@ -265,14 +265,14 @@ namespace MyCadence.Views
                 var cadenceService = await connectedDevice.GetServiceAsync(CadenceMeasurement.CadenceService);
                 Logger.AppendLine($"Looking for Cadence Notify Id");
                 characteristic = await cadenceService.GetCharacteristicAsync(CadenceMeasurement.CadenceNotifyId);
-                if (characteristic == null || characteristic.Properties != CharacteristicPropertyType.Notify)
+                if (characteristic == null || !characteristic.Properties.HasFlag(CharacteristicPropertyType.Notify))
                 {
                     var characteristics = await cadenceService.GetCharacteristicsAsync();
-                    characteristic = characteristics.FirstOrDefault((j) => j.Uuid == "2a5b" && j.Properties == CharacteristicPropertyType.Notify);
+                    characteristic = characteristics.FirstOrDefault((j) => j.Uuid == "2a5b" && j.Properties.HasFlag(CharacteristicPropertyType.Notify));
                     if (characteristic == null)
                     {
                         Logger.AppendLine($"Looking for first notify characteristic");
-                        characteristic = characteristics.FirstOrDefault((j) => j.Properties == CharacteristicPropertyType.Notify);
+                        characteristic = characteristics.FirstOrDefault((j) => j.Properties.HasFlag(CharacteristicPropertyType.Notify));
                     }
                     else
                     {
