@@ -17,24 +17,24 @@ namespace MyCadence.Views.SettingsPages
             {
                 StyleId = "FillUncheck",
                 Fill = Brush.White,
-                HeightRequest = 18d,
-                WidthRequest = 18d,
+                HeightRequest = 18,
+                WidthRequest = 18,
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center,
                 Stroke = new SolidColorBrush(Color.FromHex("#2E2545")),
-                StrokeThickness = 2d
+                StrokeThickness = 2
             };
 
             var fillCheck = new Ellipse
             {
                 StyleId = "FillCheck",
                 Fill = Brush.White,
-                HeightRequest = 18d,
-                WidthRequest = 18d,
+                HeightRequest = 18,
+                WidthRequest = 18,
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center,
                 Stroke = new SolidColorBrush(accentColor),
-                StrokeThickness = 2d
+                StrokeThickness = 2
             };
 
             var check = new Ellipse
@@ -42,18 +42,18 @@ namespace MyCadence.Views.SettingsPages
                 StyleId = "Check",
                 BackgroundColor = Color.Transparent,
                 Fill = new SolidColorBrush(accentColor),
-                HeightRequest = 10d,
-                WidthRequest = 10d,
+                HeightRequest = 10,
+                WidthRequest = 10,
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center,
                 Stroke = new SolidColorBrush(accentColor),
-                StrokeThickness = 0d
+                StrokeThickness = 0
             };
 
             var markGrid = new Grid
             {
-                HeightRequest = 20d,
-                WidthRequest = 20d,
+                HeightRequest = 20,
+                WidthRequest = 20,
                 HorizontalOptions = LayoutOptions.End,
                 VerticalOptions = LayoutOptions.Start
             };
@@ -63,19 +63,19 @@ namespace MyCadence.Views.SettingsPages
 
             var contentGrid = new Grid
             {
-                Margin = new Thickness(4d),
-                WidthRequest = 80d
+                Margin = new Thickness(4),
+                WidthRequest = 80
             };
             contentGrid.Children.Add(markGrid);
             contentGrid.Children.Add(new ContentPresenter());
 
             var frame = new Frame
             {
-                Padding = new Thickness(0d),
-                CornerRadius = 8f,
+                Padding = new Thickness(0),
+                CornerRadius = 8,
                 HasShadow = Device.RuntimePlatform == Device.Android,
-                HeightRequest = 80d,
-                WidthRequest = 80d,
+                HeightRequest = 80,
+                WidthRequest = 80,
                 HorizontalOptions = LayoutOptions.Start,
                 VerticalOptions = LayoutOptions.Start,
                 Content = contentGrid
