@@ -244,7 +244,7 @@ namespace MyCadence.Views
                     Logger.AppendLine($"Connecting to {device.Id}");
                     tokenSource = new CancellationTokenSource();
                     await adapter.ConnectToDeviceAsync(device, new ConnectParameters(), tokenSource.Token);
-                    connectedDevice = adapter.ConnectedDevices.FirstOrDefault((di) => di.Id == device.Id); ;
+                    connectedDevice = adapter.ConnectedDevices.FirstOrDefault((di) => di.Id == device.Id);
                     pickedDevice = connectedDevice;
                     Logger.AppendLine($"Connected to: {device.Id}");
                 }

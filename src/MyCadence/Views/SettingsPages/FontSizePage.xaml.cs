@@ -15,7 +15,7 @@ namespace MyCadence.Views.SettingsPages
 
             double fontSize = SliderFontSize.Value * 350;
 
-            this.Title = "Cadence Font Size" + $" ({(int)fontSize})";
+            this.Title = $"Cadence Font Size ({(int)fontSize})";
         }
 
         protected override void OnAppearing()
@@ -36,7 +36,7 @@ namespace MyCadence.Views.SettingsPages
         {
             double fontSize = e.NewValue * 350;
 
-            this.Title = "Cadence Font Size" + $" ({(int)fontSize})";
+            this.Title = $"Cadence Font Size ({(int)fontSize})";
 
             LabelCadenceTest.FontSize = fontSize;
         }

@@ -208,9 +208,8 @@ namespace MyCadence.Views.SettingsPages
 
         private void SliderUpdateInterval_ValueChanged(object sender, ValueChangedEventArgs e)
         {
-            var val = e.NewValue;
-            var newVal = val * 10;
-            LabelUpdateInterval.Text = $"{(int)newVal} seconds";
+            var newValue = e.NewValue * 10;
+            LabelUpdateInterval.Text = $"{(int)newValue} seconds";
         }
 
         private async Task PurchasePro()
